@@ -108,14 +108,11 @@ namespace IO
             return result;
         }
 
-        /// <summary>
-        /// This binds to the same entry point as SendStr, not to a receive function.
-        /// </summary>
-        [System.Runtime.InteropServices.DllImport("uart32.dll", EntryPoint = "Uart32SendStr")]
+        [System.Runtime.InteropServices.DllImport("uart32.dll", EntryPoint = "Uart32RecvStr")]
         public static extern int RecvStr(int handle, ref StringBuilder msgstr, int msglen, byte delimiter = (byte)'\n', long time_msec = 3000);
 
         [System.Runtime.InteropServices.DllImport("uart32.dll", EntryPoint = "Uart32RecvN")]
-        public static extern int RecvN(int handle, ref byte[] byte_buf, int byte_len, long time_msec = 3000);
+        public static extern int RecvN(int handle, byte[] byte_buf, int byte_len, long time_msec = 3000);
 
         [System.Runtime.InteropServices.DllImport("uart32.dll", EntryPoint = "Uart32RecvWait")]
         public static extern int RecvWait(int handle);
@@ -123,10 +120,7 @@ namespace IO
         [System.Runtime.InteropServices.DllImport("uart32.dll", EntryPoint = "Uart32GetPort")]
         public static extern int GetPort(IntPtr handle);
 
-        /// <summary>
-        /// This binds to the same entry point as GetPort.
-        /// </summary>
-        [System.Runtime.InteropServices.DllImport("uart32.dll", EntryPoint = "Uart32GetPort")]
+        [System.Runtime.InteropServices.DllImport("uart32.dll", EntryPoint = "Uart32GetVerbose")]
         public static extern int Uart32GetVerbose(int H);
 
         [System.Runtime.InteropServices.DllImport("uart32.dll", EntryPoint = "Uart32SetVerbose")]
