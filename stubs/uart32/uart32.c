@@ -48,10 +48,11 @@ static int port_path(int n, char *path, size_t size)
 static void report(Port_t *p, const char *format, ...)
 {
     char line[128];
-    int n = snprintf(line, sizeof line, "uart32 port %d: ", (int)(p - ports));
     va_list args;
+    int n;
     if (p->verbose == 0)
         return;
+    n = snprintf(line, sizeof line, "uart32 port %d: ", (int)(p - ports));
     va_start(args, format);
     vsnprintf(line + n, sizeof line - n, format, args);
     va_end(args);
@@ -147,16 +148,20 @@ int Uart32PortProbe(int n)
 
 int Uart32PortScan(uint32_t *installed, uint32_t *inuse)
 {
+    int total = 0;
     *installed = 0;
     *inuse = 0;
     for (int n = 0; n < PORT_MAX; n++)
     {
         if (Uart32PortIsInstalled(n))
+        {
             *installed |= 1u << n;
+            total++;
+        }
         if (ports[n].fd > 0)
             *inuse |= 1u << n;
     }
-    return Uart32PortTotal();
+    return total;
 }
 
 int Uart32Close(int handle)
