@@ -101,10 +101,10 @@ namespace IO
         public static extern int Recv4(int handle, out UInt32 BYTES4, int time_msec = 3000);
         public static int Recv4(int handle, out Int32 BYTES4, int time_msec = 3000)
         {
-            UInt32 BYTES2_local;
-            int result = Recv4(handle, out BYTES2_local, time_msec);
+            UInt32 BYTES4_local;
+            int result = Recv4(handle, out BYTES4_local, time_msec);
             // Values at or above 0x80000000 come out negative through this cast.
-            BYTES4 = (Int32)BYTES2_local;
+            BYTES4 = (Int32)BYTES4_local;
             return result;
         }
 
